@@ -527,6 +527,18 @@ public sealed partial class MainWindow : Window, IDialogService
         return _state.Tasks.Start(title, cancelable, initialStatus);
     }
 
+    public void NavigateAccounts() => _ = NavigateToAsync("accounts");
+
+    /// <summary>游戏启动后的提示条。</summary>
+    public void ShowLaunchNotice(string title, string message) => Toast(title, message, ToastKind.Success);
+
+    /// <summary>等游戏窗口出现（delayMs 毫秒）后，按设置把启动器最小化。</summary>
+    public async Task RequestSilentWindowAsync(int delayMs)
+    {
+        await Task.Delay(delayMs);
+        DispatcherQueue.TryEnqueue(MinimizeAfterLaunch);
+    }
+
     private void SearchBox_TextChanged(AutoSuggestBox sender, AutoSuggestBoxTextChangedEventArgs args)
     {
         // Only typing refreshes suggestions, not text set by code or by choosing a suggestion.

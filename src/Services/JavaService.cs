@@ -296,6 +296,15 @@ public sealed class JavaService
 	}
 
 	/// <summary>
+	/// Checks whether the chosen runtime (or the best detected one) meets the required major version.
+	/// </summary>
+	public JavaCheckResult Check(string preferredPath, int requiredMajor)
+	{
+		var best = ChooseBest(requiredMajor, preferredPath);
+		return new JavaCheckResult(best is not null && best.Major >= requiredMajor, best);
+	}
+
+	/// <summary>
 	/// Converts a user-supplied runtime path into its java.exe path.
 	/// </summary>
 	public static string NormalizeJavaPath(string path)
@@ -460,6 +469,9 @@ public sealed class JavaService
 		return int.TryParse(version.Split('.', '-', '_', '+').First(), out var v) ? v : 0;
 	}
 }
+
+/// <summary>Result of <see cref="JavaService.Check"/>: Java is the best runtime found, if any.</summary>
+public sealed record JavaCheckResult(bool Ok, JavaInfo? Java);
 
 /// <summary>JDK/JRE download progress.</summary>
 public sealed class JavaInstallProgress

@@ -34,7 +34,7 @@ public static class LaunchWorkflow
     /// </summary>
     public static async Task<bool> RunAsync(AppState state, MainWindow shell, InstalledVersion version)
     {
-        var task = shell.ShowTaskProgress("正在启动游戏", true);
+        var task = shell.ShowTaskProgress("正在启动游戏", true, "正在准备…");
         try
         {
             var account = state.PlayableAccount;
@@ -61,7 +61,7 @@ public static class LaunchWorkflow
                     // Download progress fills 5 to 70 on the card, leaving room for the later
                     // steps at 76 and above; for example, Fraction 0.5 gives 5 + 32.5 = 37.5.
                     task.Report(p.Stage, 5 + p.Fraction * 65, detail);
-                });
+                }, task.Token);
                 state.RefreshVersions();
             }
             task.Report("整理最终沉浸式启动参数", 76);
@@ -70,7 +70,7 @@ public static class LaunchWorkflow
             var resolved = await state.Installer.ResolveAsync(version);
             // The required Java major comes from the resolved version data, so it is known only
             // after ResolveAsync.
-            var required = resolved.EffectiveJavaMajor;
+            var required = resolved.JavaMajor;
             var java = state.Java.Check(state.Settings.JavaPath, required);
             if (!java.Ok)
             {
@@ -96,6 +96,7 @@ public static class LaunchWorkflow
                         task.Complete("已取消启动");
                         return false;
                 }
+                if (!java.Ok) throw new InvalidOperationException($"所选 Java 仍不满足此版本需要的 Java {required}。");
             }
 
             // progressValue is captured by the callback below so that unmatched messages can
@@ -115,20 +116,22 @@ public static class LaunchWorkflow
                     : text.Contains("启动 Minecraft") ? 94
                     : text.Contains("已启动") ? 100 : Math.Min(98, progressValue + 3);
                 task.Report(text, progressValue, version.DisplayName);
-            });
+            }, task.Token);
             state.RecordLaunch(version);
-            task.Complete("游戏已启动", result.Message);
+            task.Complete("游戏已启动", version.DisplayName);
             // Not awaited; the argument is milliseconds with a floor of 45000, so a 10-second
             // delay setting gives 35000, raised to 45000, while 30 gives 30000 + 25000 = 55000.
             _ = shell.RequestSilentWindowAsync(Math.Max(45000, state.Settings.CloseLauncherDelaySeconds * 1000 + 25000));
-            shell.ShowLaunchNotice("已启动", result.Message);
+            shell.ShowLaunchNotice("已启动", version.DisplayName);
             return true;
         }
         catch (Exception ex)
         {
             Log.Error("启动失败", ex);
-            // The bar stays at its current value so the card shows where the launch stopped.
+            // The bar stays at its current value so the card shows where the launch stopped, and the
+            // card is failed so it no longer shows as running.
             task.Report($"启动失败：{ex.Message}", task.CurrentValue, "详细错误已写入日志");
+            task.Fail($"启动失败：{ex.Message}");
             await shell.ShowMessageAsync("启动失败", ex.Message + "\r\n\r\n详细错误已写入日志。", "知道了");
             return false;
         }

@@ -269,6 +269,11 @@ public static class ModMetadataReader
                 // most recently added one, so they only take effect when they follow a modId line.
                 if (key.Equals("modId", System.StringComparison.OrdinalIgnoreCase))
                     deps.Add(new ModDependency(val, "", true));
+                else if (key.Equals("type", System.StringComparison.OrdinalIgnoreCase) && deps.Count > 0)
+                {
+                    // NeoForge writes type = "required" / "optional" / ... instead of mandatory.
+                    deps[deps.Count - 1] = deps[deps.Count - 1] with { Required = val.Equals("required", System.StringComparison.OrdinalIgnoreCase) };
+                }
                 else if (key.Equals("mandatory", System.StringComparison.OrdinalIgnoreCase) && deps.Count > 0)
                 {
                     // Any value except a case-insensitive false counts as required.
@@ -337,8 +342,13 @@ public static class ModMetadataReader
     /// <summary>去掉 TOML 行内注释与首尾引号。</summary>
     private static string Unquote(string value)
     {
-        // Everything from the first '#' onward is cut before quotes are checked; for example
-        // "1.2.3" # note becomes "1.2.3" and then 1.2.3.
+        // A quoted value ends at its closing quote, so a '#' inside the quotes stays; otherwise
+        // everything from the first '#' onward is cut, e.g. "1.2.3" # note becomes 1.2.3.
+        if (value.Length > 0 && (value[0] == '"' || value[0] == '\''))
+        {
+            int close = value.IndexOf(value[0], 1);
+            if (close > 0) return value.Substring(1, close - 1).Trim();
+        }
         int hash = value.IndexOf('#');
         if (hash >= 0) value = value.Substring(0, hash).Trim();
         // Only a matching pair of double or single quotes is removed; a value with mismatched

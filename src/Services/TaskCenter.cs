@@ -21,7 +21,7 @@ namespace MicLauncher.Services;
 /// </summary>
 public sealed class TaskItem : INotifyPropertyChanged
 {
-    private string _status = "", _detail = "", _errorMessage = "";
+    private string _title, _status = "", _detail = "", _errorMessage = "";
     private double _progress;
     /// <summary>
     /// A new item starts running; IsFinished later marks both completed and failed items.
@@ -34,10 +34,10 @@ public sealed class TaskItem : INotifyPropertyChanged
 
     internal TaskItem(string id, string title, bool cancelable, CancellationTokenSource cancellation)
     {
-        Id = id; Title = title; CanCancel = cancelable; Cancellation = cancellation;
+        Id = id; _title = title; CanCancel = cancelable; Cancellation = cancellation;
     }
     public string Id { get; }
-    public string Title { get; }
+    public string Title { get => _title; internal set => Set(ref _title, value); }
     public bool CanCancel { get; }
     public string Status { get => _status; internal set => Set(ref _status, value); }
     public string Detail { get => _detail; internal set => Set(ref _detail, value); }
@@ -109,7 +109,15 @@ public sealed class TaskCenter
             (status, fraction, detail) => OnUi(() => Report(item, status, fraction, detail)),
             (status, detail) => OnUi(() => { Complete(item, status, detail); Changed?.Invoke(this, EventArgs.Empty); }),
             () => OnUi(() => RemoveItem(item)),
-            (message, retry) => OnUi(() => { Fail(item, message, retry); Changed?.Invoke(this, EventArgs.Empty); }));
+            (message, retry) => OnUi(() => { Fail(item, message, retry); Changed?.Invoke(this, EventArgs.Empty); }),
+            // A hidden item is gone from the list, so a new one takes its place; a listed one is
+            // renamed in place.
+            (newTitle, newCancelable) =>
+            {
+                if (!Items.Contains(item)) return Start(newTitle, newCancelable, item.Status);
+                OnUi(() => item.Title = newTitle);
+                return null;
+            });
     }
     public void Retry(TaskItem item)
     {
@@ -131,7 +139,8 @@ public sealed class TaskCenter
     }
     public void Cancel(TaskItem item)
     {
-        // 只取消令牌，终态转换由工作协程自己完成
+        // 只取消令牌，终态转换由工作协程自己完成；已结束的任务的令牌已释放，不再取消
+        if (!item.IsRunning) return;
         item.Cancellation.Cancel();
         // The item stays running until the worker calls Complete, Fail or Hide on its handle.
         OnUi(() => { item.Status = "正在取消…"; Changed?.Invoke(this, EventArgs.Empty); });
@@ -203,25 +212,41 @@ public sealed class TaskCenter
 /// </summary>
 public sealed class TaskProgressHandle
 {
-    private readonly Action<string, double, string> _report;
-    private readonly Action<string, string> _complete;
-    private readonly Action _hide;
-    private readonly Action<string, Func<Task>?> _fail;
+    private Action<string, double, string> _report;
+    private Action<string, string> _complete;
+    private Action _hide;
+    private Action<string, Func<Task>?> _fail;
+    private Func<string, bool, TaskProgressHandle?> _reconfigure;
 
     internal TaskProgressHandle(
         CancellationToken token,
         Action<string, double, string> report,
         Action<string, string> complete,
         Action hide,
-        Action<string, Func<Task>?> fail)
+        Action<string, Func<Task>?> fail,
+        Func<string, bool, TaskProgressHandle?> reconfigure)
     {
-        Token = token; _report = report; _complete = complete; _hide = hide; _fail = fail;
+        Token = token; _report = report; _complete = complete; _hide = hide; _fail = fail; _reconfigure = reconfigure;
     }
-    public CancellationToken Token { get; }
+    public CancellationToken Token { get; private set; }
+    /// <summary>The last fraction reported, 0 before any.</summary>
+    public double CurrentValue { get; private set; }
     /// <summary>
     /// Leaving out fraction shows an indeterminate spinner.
     /// </summary>
-    public void Report(string status, double fraction = -1, string detail = "") => _report(status, fraction, detail);
+    public void Report(string status, double fraction = -1, string detail = "")
+    {
+        if (fraction >= 0) CurrentValue = fraction;
+        _report(status, fraction, detail);
+    }
+    /// <summary>
+    /// Retitles the card; after Hide it puts a new card (with a new token) in the list instead.
+    /// </summary>
+    public void Reconfigure(string title, bool cancelable)
+    {
+        if (_reconfigure(title, cancelable) is not { } fresh) return;
+        Token = fresh.Token; _report = fresh._report; _complete = fresh._complete; _hide = fresh._hide; _fail = fresh._fail; _reconfigure = fresh._reconfigure;
+    }
     public void Complete(string status, string detail = "") => _complete(status, detail);
     public void Fail(string message, Func<Task>? retry = null) => _fail(message, retry);
     /// <summary>
