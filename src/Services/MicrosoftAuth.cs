@@ -100,7 +100,7 @@ public static class MicrosoftAuth
 
     private static async Task<JsonElement> PostJsonAsync(string url, object body, CancellationToken ct)
     {
-        using var response = await HttpService.Client.PostAsJsonAsync(url, body, ct);
+        using var response = await HttpService.Client.PostAsJsonAsync(url, body, JsonSerializerOptions.Default, ct);
         var text = await response.Content.ReadAsStringAsync(ct);
         if (!response.IsSuccessStatusCode) throw new InvalidOperationException($"登录服务返回 {(int)response.StatusCode}：{url}");
         return JsonDocument.Parse(text).RootElement.Clone();

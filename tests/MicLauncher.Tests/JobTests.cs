@@ -1,0 +1,245 @@
+// One test a job, through the services as AppState joins them, against the stand-ins in stubs/.
+using System.IO.Compression;
+using System.Text.Json;
+using MicLauncher.Views;
+
+namespace MicLauncher.Tests;
+
+public sealed class JobTests : IClassFixture<JobTests.Env>
+{
+    public sealed class Env : IDisposable
+    {
+        public Stub Stub { get; } = new();
+        public AppState State { get; }
+
+        public Env()
+        {
+            ClientIdCatalog.Load();
+            State = new AppState();
+            State.Settings.GameDirectory = Path.Combine(Setup.Temp, "game");
+            State.Settings.JavaPath = Setup.StubJava;
+            State.Settings.MemoryMb = 3072;
+            Stub.Route(State.Settings);
+        }
+
+        public void Dispose() => Stub.Dispose();
+    }
+
+    readonly Env _env;
+    AppState State => _env.State;
+
+    public JobTests(Env env) => _env = env;
+
+    [Fact]
+    public void SettingsSurviveSaveAndReload()
+    {
+        State.Settings.JvmArguments = "-XX:+UseG1GC";
+        State.Config.Save();
+        Assert.Equal("-XX:+UseG1GC", new ConfigService().Settings.JvmArguments);
+    }
+
+    [Fact]
+    public async Task DownloadWritesThroughPartFileAndReportsBytes()
+    {
+        var target = Path.Combine(Setup.Temp, "dl", "manifest.json");
+        long bytes = 0;
+        await HttpService.DownloadFileAsync("https://piston-meta.mojang.com/mc/game/version_manifest_v2.json", target, n => bytes += n);
+        Assert.True(File.Exists(target));
+        Assert.False(File.Exists(target + ".part"));
+        Assert.Equal(new FileInfo(target).Length, bytes);
+        await Assert.ThrowsAsync<ApiException>(() => HttpService.DownloadFileAsync(_env.Stub.Base + "/nothing", target + "2"));
+        Assert.False(File.Exists(target + "2"));
+    }
+
+    [Fact]
+    public async Task InstallResolveLaunchAndDeleteVersion()
+    {
+        var version = new InstalledVersion { Id = "1.20.1", NeedsDownload = true };
+        await State.Installer.InstallAsync(version, null);
+        await State.RefreshVersionsAsync(true);
+        var installed = Assert.Single(State.InstalledVersions, x => x.Id == "1.20.1");
+        Assert.False(installed.NeedsDownload);
+
+        var resolved = await State.Installer.ResolveAsync(installed);
+        Assert.Equal(17, resolved.JavaMajor);
+        Assert.DoesNotContain(resolved.Libraries, x => x.Name.Contains("mac-only"));
+        var account = State.AddOfflineAccount("Alex");
+        var args = State.Launch.BuildArguments(resolved, account);
+        var classpath = args[args.IndexOf("-cp") + 1];
+        Assert.Contains(resolved.ClientJar, classpath);
+        Assert.Contains("lib-1.0.jar", classpath);
+        Assert.Equal("-Xmx3072m", args[0]);
+        Assert.Equal("Alex", args[args.IndexOf("--username") + 1]);
+        Assert.DoesNotContain("--demo", args);
+        Assert.Contains("net.minecraft.client.main.Main", args);
+
+        await State.ScanJavaAsync();
+        Assert.True(State.Java.Check(State.Settings.JavaPath, 17).Ok);
+        Assert.False(State.Java.Check(State.Settings.JavaPath, 99).Ok);
+        var messages = new List<string>();
+        var result = await State.Launch.LaunchAsync(installed, account, messages.Add);
+        await result.Process!.WaitForExitAsync();
+        await Task.Delay(300);
+        Assert.Contains("Alex", await File.ReadAllTextAsync(result.LogPath));
+        Assert.Contains("游戏已启动", messages);
+
+        await State.Versions.DeleteVersionAsync("1.20.1");
+        await State.RefreshVersionsAsync(true);
+        Assert.DoesNotContain(State.InstalledVersions, x => x.Id == "1.20.1");
+    }
+
+    [Fact]
+    public async Task ImportModrinthModpack()
+    {
+        var pack = Path.Combine(Setup.Temp, "pack.mrpack");
+        using (var zip = ZipFile.Open(pack, ZipArchiveMode.Create))
+        {
+            var mod = (await new CommunityService().GetFilesAsync(new CommunityItem { Source = "modrinth", Id = "gvQqBUqZ" }, "", ""))[0];
+            var index = new { name = "My Pack", dependencies = new Dictionary<string, string> { ["minecraft"] = "1.20.1" },
+                files = new[] { new { path = "mods/" + mod.FileName, downloads = new[] { mod.Url } } } };
+            using (var w = new StreamWriter(zip.CreateEntry("modrinth.index.json").Open())) w.Write(JsonSerializer.Serialize(index));
+            using (var w = new StreamWriter(zip.CreateEntry("overrides/config/a.txt").Open())) w.Write("x");
+            using (var w = new StreamWriter(zip.CreateEntry("overrides/../../escape.txt").Open())) w.Write("x");
+        }
+        var version = await State.Versions.ImportModpackAsync(pack, null, default);
+        var dir = State.Versions.VersionDirectory(version.Id);
+        Assert.Equal("My Pack", version.Id);
+        Assert.True(File.Exists(Path.Combine(dir, "mods", "lithium-1.0.jar")));
+        Assert.True(File.Exists(Path.Combine(dir, "config", "a.txt")));
+        Assert.True(File.Exists(Path.Combine(dir, ".mic-pack")));
+        Assert.False(File.Exists(Path.Combine(State.Settings.GameDirectory, "escape.txt")));
+        Assert.Contains("\"inheritsFrom\":\"1.20.1\"", File.ReadAllText(version.VersionJson));
+    }
+
+    [Fact]
+    public async Task ResourceChangesApplyAndRollBackOnCancel()
+    {
+        var dir = State.Versions.VersionDirectory("res");
+        Directory.CreateDirectory(Path.Combine(dir, "mods"));
+        File.WriteAllText(Path.Combine(dir, "mods", "old.jar"), "old");
+        Directory.CreateDirectory(Path.Combine(State.Settings.GameDirectory, "mods"));
+        File.WriteAllText(Path.Combine(State.Settings.GameDirectory, "mods", "new.jar"), "new");
+        var version = new InstalledVersion { Id = "res" };
+        using var cts = new CancellationTokenSource();
+        var progress = new SyncProgress(_ => cts.Cancel());
+        await Assert.ThrowsAnyAsync<OperationCanceledException>(() => State.Versions.ApplyVersionResourceChangesAsync(
+            version, ["mods/old.jar"], ["mods/new.jar"], new HashSet<string> { "mods/new.jar" }, progress, cts.Token));
+        Assert.True(File.Exists(Path.Combine(dir, "mods", "old.jar")));
+        Assert.False(File.Exists(Path.Combine(dir, "mods", "new.jar")));
+
+        var result = await State.Versions.ApplyVersionResourceChangesAsync(
+            version, ["mods/old.jar"], ["mods/new.jar"], new HashSet<string> { "mods/new.jar" }, null, default);
+        Assert.Equal(new ResourceChangeResult(1, 1), result);
+        Assert.False(File.Exists(Path.Combine(dir, "mods", "old.jar")));
+        Assert.True(File.Exists(Path.Combine(dir, "mods", "new.jar")));
+        Assert.Single(Directory.GetFileSystemEntries(dir));
+    }
+
+    sealed class SyncProgress(Action<string> report) : IProgress<string>
+    {
+        public void Report(string value) => report(value);
+    }
+
+    [Fact]
+    public void OfflineAccountsAreAddedRefusedRemovedAndSelected()
+    {
+        var changes = 0;
+        State.AccountsChanged += (_, _) => changes++;
+        Assert.Throws<ArgumentException>(() => State.AddOfflineAccount("  "));
+        var a = State.AddOfflineAccount("Notch");
+        var b = State.AddOfflineAccount("Jeb");
+        State.SelectedAccount = a;
+        var saved = new ConfigService().Settings;
+        Assert.Equal(a.Id, saved.SelectedAccountId);
+        Assert.Contains(saved.Accounts, x => x.Name == "Jeb" && !x.IsMicrosoft);
+        State.RemoveAccount(a);
+        Assert.DoesNotContain(new ConfigService().Settings.Accounts, x => x.Id == a.Id);
+        Assert.NotEqual(a, State.SelectedAccount);
+        Assert.Same(State.PlayableAccount, State.SelectedAccount);
+        Assert.Equal(3, changes);
+    }
+
+    [Fact]
+    public async Task MicrosoftSignInThroughDeviceCode()
+    {
+        await Assert.ThrowsAsync<InvalidOperationException>(() => MicrosoftAuth.RequestDeviceCodeAsync(""));
+        var code = await MicrosoftAuth.RequestDeviceCodeAsync("00000000-0000-0000-0000-000000000001");
+        var result = await MicrosoftAuth.WaitForSignInAsync("00000000-0000-0000-0000-000000000001", code);
+        Assert.Equal("Steve", result.Name);
+        Assert.EndsWith("/skins/Steve.png", result.SkinUrl);
+        var refreshed = await MicrosoftAuth.RefreshAsync(result.ClientId, result.RefreshToken);
+        Assert.Equal(result.Uuid, refreshed.Uuid);
+        await Assert.ThrowsAsync<AuthenticationExpiredException>(() => MicrosoftAuth.RefreshAsync(result.ClientId, "revoked"));
+        await Assert.ThrowsAsync<AuthenticationExpiredException>(() =>
+            MicrosoftAuth.WaitForSignInAsync(result.ClientId, new DeviceCodeInfo { DeviceCode = "unknown", Interval = 1 }));
+    }
+
+    [Fact]
+    public async Task ManifestListsVersionsFilteredByType()
+    {
+        var manifest = await State.Installer.GetManifestAsync();
+        Assert.Equal(["1.20.1", "1.19.4"], DownloadPage.FilterByType(manifest, "release").Select(x => x.Id));
+        Assert.Equal("b1.7.3", Assert.Single(DownloadPage.FilterByType(manifest, "old")).Id);
+        State.Settings.DownloadSource = "BMCLAPI";
+        try { Assert.Equal(4, (await State.Installer.GetManifestAsync()).Count); }
+        finally { State.Settings.DownloadSource = "Official"; }
+    }
+
+    [Theory]
+    [InlineData("modrinth", "AANobbMI", "P7dR8mSH")]
+    [InlineData("curseforge", "394468", "306612")]
+    public async Task CommunitySearchFilesAndDependencies(string source, string id, string dependency)
+    {
+        var community = new CommunityService();
+        var item = Assert.Single(await community.SearchAsync(source, "mod", "sodium", "1.20", "fabric"));
+        Assert.Equal(id, item.Id);
+        Assert.Equal("Fabric 1.20+", item.Compatibility);
+        var file = Assert.Single(await community.GetFilesAsync(item, "1.20.1", "fabric"));
+        Assert.Equal("sodium-1.0.jar", file.FileName);
+        var dep = Assert.Single(await community.ResolveDependencyNamesAsync(file));
+        Assert.Equal((dependency, "Fabric API"), (dep.ProjectId, dep.Name));
+    }
+
+    [Fact]
+    public async Task UpdateCheckFindsSuffixedReleaseAndDownloadsInstaller()
+    {
+        foreach (var source in new[] { "GitHub", "Official" })
+        {
+            State.Settings.UpdateSource = source;
+            var info = await State.Updates.CheckAsync();
+            Assert.Equal("2.0.0-beta", info!.Version);
+        }
+        State.Settings.UpdateSource = "GitHub";
+        var found = (await State.Updates.CheckAsync())!;
+        var installer = found.Installer!;
+        long last = 0;
+        var withBrokenFirst = found with { Assets = [installer with { Url = _env.Stub.Base + "/broken/setup.exe", AltUrls = [installer.Url] }] };
+        var path = await State.Updates.DownloadInstallerAsync(withBrokenFirst, new SyncInstallProgress(p => last = p.BytesDone));
+        Assert.Equal(installer.Size, new FileInfo(path).Length);
+        Assert.Equal(installer.Size, last);
+    }
+
+    [Fact]
+    public async Task UpdateCheckFindsNoneWhenCurrentIsNewest()
+    {
+        using var old = new Stub("0.9.0");
+        old.Route(State.Settings);
+        try { Assert.Null(await State.Updates.CheckAsync()); }
+        finally { _env.Stub.Route(State.Settings); }
+    }
+
+    sealed class SyncInstallProgress(Action<InstallProgress> report) : IProgress<InstallProgress>
+    {
+        public void Report(InstallProgress value) => report(value);
+    }
+
+    [Fact]
+    public async Task JavaRuntimeDownloadsAndUnpacks()
+    {
+        var info = await State.Java.InstallJavaRuntimeAsync(21);
+        Assert.Equal(21, info.Major);
+        Assert.StartsWith(Path.Combine(ConfigService.RootDirectory, "java", "zulu-21"), info.Path);
+        await State.ScanJavaAsync();
+        Assert.True(State.Java.Check("", 21).Ok);
+    }
+}

@@ -1,0 +1,55 @@
+// Test helpers: a fresh data root for the whole run, and the stand-in hosts of stubs/hosts.py
+// started on a free port with every outside host pointed at it.
+using System.Diagnostics;
+using System.Net;
+using System.Net.Sockets;
+using System.Runtime.CompilerServices;
+
+[assembly: CollectionBehavior(DisableTestParallelization = true)]
+
+namespace MicLauncher.Tests;
+
+public static class Setup
+{
+    public static readonly string Temp = Directory.CreateTempSubdirectory("miclauncher-tests").FullName;
+    public static readonly string Repo = Path.GetFullPath(Path.Combine(AppContext.BaseDirectory, "../../../../.."));
+    public static readonly string StubJava = Path.Combine(Repo, "stubs", "java.exe");
+
+    [ModuleInitializer]
+    internal static void Init() => Environment.SetEnvironmentVariable("MICLAUNCHER_HOME", Path.Combine(Temp, "home"));
+}
+
+public sealed class Stub : IDisposable
+{
+    static readonly string[] Hosts =
+    [
+        "piston-meta.mojang.com", "bmclapi2.bangbang93.com", "api.modrinth.com", "api.curseforge.com", "api.azul.com", "github.com",
+        "api.github.com", "www.miclauncher.example", "login.microsoftonline.com", "user.auth.xboxlive.com", "xsts.auth.xboxlive.com",
+        "api.minecraftservices.com", "resources.download.minecraft.net",
+    ];
+
+    readonly Process _process;
+    public string Base { get; }
+
+    public Stub(string release = "2.0.0-beta")
+    {
+        var listener = new TcpListener(IPAddress.Loopback, 0);
+        listener.Start();
+        var port = ((IPEndPoint)listener.LocalEndpoint).Port;
+        listener.Stop();
+        Base = $"http://127.0.0.1:{port}";
+        var psi = new ProcessStartInfo("python3") { RedirectStandardOutput = true, ArgumentList = { Path.Combine(Setup.Repo, "stubs", "hosts.py"), port.ToString() } };
+        psi.Environment["STUB_RELEASE"] = release;
+        _process = Process.Start(psi)!;
+        _process.StandardOutput.ReadLine();
+    }
+
+    /// <summary>Points every outside host of the given settings at this stub.</summary>
+    public void Route(Settings settings)
+    {
+        foreach (var host in Hosts) settings.HostOverrides[host] = Base;
+        HttpService.HostOverrides = settings.HostOverrides;
+    }
+
+    public void Dispose() => _process.Kill();
+}
