@@ -172,15 +172,7 @@ class Handler(BaseHTTPRequestHandler):
         self.send(200, data, "application/octet-stream" if not url.path.endswith(".json") else "application/json")
 
     def do_POST(self):
-        if self.headers.get("Transfer-Encoding", "") == "chunked":
-            body = b""
-            while (size := int(self.rfile.readline().strip(), 16)) > 0:
-                body += self.rfile.read(size)
-                self.rfile.readline()
-            self.rfile.readline()
-            body = body.decode()
-        else:
-            body = self.rfile.read(int(self.headers.get("Content-Length", "0"))).decode()
+        body = self.rfile.read(int(self.headers.get("Content-Length", "0"))).decode()
         form = {k: v[0] for k, v in parse_qs(body).items()}
         path = urlparse(self.path).path
         if path.endswith("/devicecode"):

@@ -100,7 +100,7 @@ public static class MicrosoftAuth
 
     private static async Task<JsonElement> PostJsonAsync(string url, object body, CancellationToken ct)
     {
-        using var response = await HttpService.Client.PostAsJsonAsync(url, body, JsonSerializerOptions.Default, ct);
+        using var response = await HttpService.Client.PostAsync(url, new StringContent(JsonSerializer.Serialize(body), System.Text.Encoding.UTF8, "application/json"), ct);
         var text = await response.Content.ReadAsStringAsync(ct);
         if (!response.IsSuccessStatusCode) throw new InvalidOperationException($"登录服务返回 {(int)response.StatusCode}：{url}");
         return JsonDocument.Parse(text).RootElement.Clone();
