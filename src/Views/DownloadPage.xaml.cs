@@ -100,9 +100,7 @@ public sealed partial class DownloadPage : UserControl, IRefreshablePage
     private async void InstallFile_Click(object sender, RoutedEventArgs e)
     {
         if (FileList.SelectedItem is not CommunityFile file || _state.SelectedVersion is not { } version) return;
-        var mods = _state.Settings.VersionResources.ContainsKey(version.Id) || File.Exists(Path.Combine(_state.Versions.VersionDirectory(version.Id), ".mic-pack"))
-            ? Path.Combine(_state.Versions.VersionDirectory(version.Id), "mods")
-            : Path.Combine(_state.Settings.GameDirectory, "mods");
+        var mods = Path.Combine(_state.Launch.GameDirectory(version.Id), "mods");
         var task = _shell.ShowTaskProgress("正在下载 " + file.FileName, true, "正在下载…");
         try
         {
