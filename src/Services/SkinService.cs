@@ -254,7 +254,9 @@ public sealed class SkinService
             await writer.FlushAsync();
             // Detaching keeps the stream open when the writer is disposed at the end of the using
             // block.
+#if !HAS_UNO // Uno has no DetachStream, and its writer leaves the stream open.
             writer.DetachStream();
+#endif
         }
         // Rewinds so SetSourceAsync reads the image from its first byte.
         stream.Seek(0);

@@ -2,6 +2,9 @@
 using System.IO.Compression;
 using System.Text.Json;
 using MicLauncher.Views;
+using Microsoft.UI.Xaml;
+using Microsoft.UI.Xaml.Controls;
+using Microsoft.UI.Xaml.Media.Imaging;
 
 namespace MicLauncher.Tests;
 
@@ -20,6 +23,7 @@ public sealed class JobTests : IClassFixture<JobTests.Env>
             State.Settings.JavaPath = Setup.StubJava;
             State.Settings.MemoryMb = 3072;
             Stub.Route(State.Settings);
+            typeof(App).GetProperty(nameof(App.State))!.SetValue(null, State);
         }
 
         public void Dispose() => Stub.Dispose();
@@ -173,6 +177,37 @@ public sealed class JobTests : IClassFixture<JobTests.Env>
         await Assert.ThrowsAsync<AuthenticationExpiredException>(() =>
             MicrosoftAuth.WaitForSignInAsync(result.ClientId, new DeviceCodeInfo { DeviceCode = "unknown", Interval = 1 }));
     }
+
+    [Fact]
+    public Task SkinFromStandInGivesAvatar() => Ui.Run(async () =>
+    {
+        var account = new Account { Id = "skin-test", Name = "Steve", IsMicrosoft = true, SkinUrl = _env.Stub.Base + "/skins/Steve.png" };
+        Assert.True(await State.Skins.LoadAvatarAsync(account));
+        Assert.IsType<BitmapImage>(account.Avatar);
+        var offline = new Account { Id = "no-skin", Name = "Alex" };
+        Assert.False(await State.Skins.LoadAvatarAsync(offline));
+        Assert.IsType<BitmapImage>(offline.Avatar);
+    });
+
+    [Fact]
+    public Task TaskListShowsStateAndButtons() => Ui.Run(() =>
+    {
+        var page = new TasksPage();
+        var task = State.Tasks.Start("安装 1.20.1", true, "准备中");
+        var row = (FrameworkElement)((ListView)page.FindName("TaskList")).ItemTemplate.LoadContent();
+        row.DataContext = State.Tasks.Items[0];
+        string Shown() => string.Join("|", Descendants(row).Where(x => x.Visibility == Visibility.Visible)
+            .Select(x => x is TextBlock t ? t.Text : (x as ContentControl)?.Content as string).Where(x => !string.IsNullOrEmpty(x)));
+        Assert.Equal("安装 1.20.1|准备中|取消|移除", Shown());
+        task.Fail("下载失败", () => Task.CompletedTask);
+        Assert.Equal("安装 1.20.1|已失败|下载失败|继续|移除", Shown());
+        Assert.Equal(Visibility.Visible, ((Button)page.FindName("ClearFinishedButton")).Visibility);
+        State.Tasks.ClearFinished();
+        Assert.Empty(State.Tasks.Items);
+    });
+
+    static IEnumerable<UIElement> Descendants(UIElement element) =>
+        element is Panel panel ? panel.Children.SelectMany(Descendants).Prepend(element) : [element];
 
     [Fact]
     public async Task ManifestListsVersionsFilteredByType()
