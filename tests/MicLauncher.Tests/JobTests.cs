@@ -194,7 +194,7 @@ public sealed class JobTests : IClassFixture<JobTests.Env>
     {
         var page = new TasksPage();
         var task = State.Tasks.Start("安装 1.20.1", true, "准备中");
-        var row = (FrameworkElement)((ListView)page.FindName("TaskList")).ItemTemplate.LoadContent();
+        var row = (FrameworkElement)((ListView)page.FindName("TaskList")).ItemTemplate.LoadContent()!;
         row.DataContext = State.Tasks.Items[0];
         string Shown() => string.Join("|", Descendants(row).Where(x => x.Visibility == Visibility.Visible)
             .Select(x => x is TextBlock t ? t.Text : (x as ContentControl)?.Content as string).Where(x => !string.IsNullOrEmpty(x)));
