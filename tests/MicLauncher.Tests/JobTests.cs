@@ -43,6 +43,27 @@ public sealed class JobTests : IClassFixture<JobTests.Env>
     }
 
     [Fact]
+    public void LogAppendsLinesAndRollsOverPastFourMiB()
+    {
+        var file = Path.Combine(ConfigService.LogDirectory, "launcher.log");
+        var lines = new List<string>();
+        Action<string> seen = lines.Add;
+        Log.LineWritten += seen;
+        try
+        {
+            Log.Info("你好");
+            Assert.EndsWith("[INFO] 你好", Assert.Single(lines));
+            Assert.Contains(lines[0], File.ReadAllText(file));
+            Log.Warn(new string('x', 4 * 1024 * 1024));
+            Log.Info("after");
+            Assert.Contains("[WARN] xxx", File.ReadAllText(file + ".old"));
+            Assert.EndsWith("[INFO] after" + Environment.NewLine, File.ReadAllText(file));
+            Assert.True(new FileInfo(file).Length < 1024);
+        }
+        finally { Log.LineWritten -= seen; }
+    }
+
+    [Fact]
     public async Task DownloadWritesThroughPartFileAndReportsBytes()
     {
         var target = Path.Combine(Setup.Temp, "dl", "manifest.json");
