@@ -1,6 +1,6 @@
 #!/usr/bin/env python3
 """Stand-in for the launcher's outside hosts, served on 127.0.0.1: Mojang's version manifest,
-version JSON, client jar, library and assets; Modrinth and CurseForge search, files and projects;
+version JSON, client jar, library and assets (also under BMCLAPI's /assets and /maven paths); Modrinth and CurseForge search, files and projects;
 Azul's Java metadata and JRE zip; GitHub's release redirect, API and installer; the launcher's own
 update endpoint; and a plain stand-in for Microsoft / Xbox / Minecraft sign-in (device code, tokens,
 profile, skin). Every file it serves is built at start from its own data, with real sha1 sums.
@@ -29,9 +29,9 @@ def jar(entries):
     return buf.getvalue()
 
 
-def add(path, data):
+def add(path, data, host=BASE):
     FILES[path] = data if isinstance(data, bytes) else data.encode()
-    return {"url": BASE + path, "sha1": hashlib.sha1(FILES[path]).hexdigest(), "size": len(FILES[path])}
+    return {"url": host + path, "sha1": hashlib.sha1(FILES[path]).hexdigest(), "size": len(FILES[path])}
 
 
 def png(w, h, rgba):
@@ -44,22 +44,24 @@ def png(w, h, rgba):
 VERSIONS = [("1.20.1", "release", "2023-06-12T13:25:51+00:00"), ("1.19.4", "release", "2023-03-14T12:56:18+00:00"),
             ("23w31a", "snapshot", "2023-08-01T11:03:55+00:00"), ("b1.7.3", "old_beta", "2011-07-07T22:00:00+00:00")]
 asset = add("/" + hashlib.sha1(b"stub sound").hexdigest()[:2] + "/" + hashlib.sha1(b"stub sound").hexdigest(), b"stub sound")
-index = add("/indexes/stub.json", json.dumps({"objects": {"minecraft/sounds/stub.ogg": {"hash": asset["sha1"], "size": asset["size"]}}}))
-lib = add("/libraries/org/stub/lib/1.0/lib-1.0.jar", jar({"org/stub/Lib.class": b"stub"}))
+# Served JSON names Mojang's real hosts, so the BMCLAPI source rewrites them like the real ones.
+META, DATA, LIBS = "https://piston-meta.mojang.com", "https://piston-data.mojang.com", "https://libraries.minecraft.net"
+index = add("/indexes/stub.json", json.dumps({"objects": {"minecraft/sounds/stub.ogg": {"hash": asset["sha1"], "size": asset["size"]}}}), META)
+lib = add("/org/stub/lib/1.0/lib-1.0.jar", jar({"org/stub/Lib.class": b"stub"}), LIBS)
 manifest = []
 for vid, vtype, released in VERSIONS:
-    client = add(f"/v1/objects/{vid}/client.jar", jar({"net/minecraft/client/main/Main.class": vid}))
+    client = add(f"/v1/objects/{vid}/client.jar", jar({"net/minecraft/client/main/Main.class": vid}), DATA)
     doc = {"id": vid, "type": vtype, "releaseTime": released, "mainClass": "net.minecraft.client.main.Main",
            "javaVersion": {"majorVersion": 17}, "assetIndex": dict(index, id="stub", totalSize=asset["size"]),
            "downloads": {"client": client},
            "libraries": [{"name": "org.stub:lib:1.0", "downloads": {"artifact": dict(lib, path="org/stub/lib/1.0/lib-1.0.jar")}},
                          {"name": "org.stub:mac-only:1.0", "rules": [{"action": "allow", "os": {"name": "osx"}}],
-                          "downloads": {"artifact": {"path": "org/stub/mac-only/1.0/mac-only-1.0.jar", "url": BASE + "/missing", "sha1": "0", "size": 1}}}],
+                          "downloads": {"artifact": {"path": "org/stub/mac-only/1.0/mac-only-1.0.jar", "url": LIBS + "/org/stub/mac-only/1.0/mac-only-1.0.jar", "sha1": "0", "size": 1}}}],
            "arguments": {"game": ["--username", "${auth_player_name}", "--version", "${version_name}", "--gameDir", "${game_directory}",
                                   "--assetIndex", "${assets_index_name}", "--uuid", "${auth_uuid}", "--accessToken", "${auth_access_token}",
                                   {"rules": [{"action": "allow", "features": {"is_demo_user": True}}], "value": "--demo"}],
                          "jvm": ["-Djava.library.path=${natives_directory}", "-cp", "${classpath}"]}}
-    meta = add(f"/v1/packages/{vid}.json", json.dumps(doc))
+    meta = add(f"/v1/packages/{vid}.json", json.dumps(doc), META)
     manifest.append({"id": vid, "type": vtype, "url": meta["url"], "sha1": meta["sha1"], "releaseTime": released})
 add("/mc/game/version_manifest_v2.json", json.dumps({"latest": {"release": "1.20.1"}, "versions": manifest}))
 
@@ -121,7 +123,6 @@ def curseforge(path, q):
 
 # --- GitHub / launcher updates ---
 setup = add(f"/MelleVik/MicLauncher/releases/download/v{RELEASE}/MicLauncher-Setup-{RELEASE}-x64.exe", b"MZ stub installer " * 64)
-add("/broken/setup.exe", b"partial")
 release = {"tag_name": "v" + RELEASE, "body": "notes", "html_url": BASE + "/MelleVik/MicLauncher/releases/tag/v" + RELEASE,
            "assets": [{"name": f"MicLauncher-Setup-{RELEASE}-x64.exe", "browser_download_url": setup["url"], "size": setup["size"],
                        "digest": "sha256:" + hashlib.sha256(FILES[urlparse(setup["url"]).path]).hexdigest()}]}
@@ -133,6 +134,8 @@ DEVICE = {}
 
 
 class Handler(BaseHTTPRequestHandler):
+    protocol_version = "HTTP/1.1"  # keeps connections open for reuse; every answer has a Content-Length
+
     def send(self, code, body=b"", ctype="application/json", headers=()):
         self.send_response(code)
         self.send_header("Content-Type", ctype)
@@ -163,7 +166,7 @@ class Handler(BaseHTTPRequestHandler):
                 return self.send(401)
             return self.send(200, json.dumps({"id": hashlib.md5(PLAYER.encode()).hexdigest(), "name": PLAYER,
                                               "skins": [{"state": "ACTIVE", "url": f"{BASE}/skins/{PLAYER}.png"}]}).encode())
-        data = FILES.get(url.path)
+        data = FILES.get(re.sub(r"^/(assets|maven)/", "/", url.path))  # BMCLAPI's asset and library paths
         if data is None:
             answer = modrinth(url.path, q) if url.path.startswith("/v2/") else curseforge(url.path, q) if url.path.startswith("/v1/mods") else None
             if answer is None:
@@ -181,18 +184,12 @@ class Handler(BaseHTTPRequestHandler):
             return self.send(200, json.dumps({"user_code": code[:8].upper(), "device_code": code, "verification_uri": BASE + "/link",
                                               "expires_in": 900, "interval": 1}).encode())
         if path.endswith("/token"):
-            code = form.get("device_code") or form.get("refresh_token", "")
-            if form.get("grant_type") == "refresh_token":
-                ok = code.startswith("refresh-")
-            else:
-                if code not in DEVICE:
-                    return self.send(400, b'{"error":"expired_token"}')
-                DEVICE[code] += 1  # the user "approves" after the first poll
-                if DEVICE[code] == 1:
-                    return self.send(400, b'{"error":"authorization_pending"}')
-                ok = True
-            if not ok:
-                return self.send(400, b'{"error":"invalid_grant"}')
+            code = form.get("device_code", "")
+            if code not in DEVICE:
+                return self.send(400, b'{"error":"expired_token"}')
+            DEVICE[code] += 1  # the user "approves" after the first poll
+            if DEVICE[code] == 1:
+                return self.send(400, b'{"error":"authorization_pending"}')
             return self.send(200, json.dumps({"access_token": "msa-" + code[:8], "refresh_token": "refresh-" + code[:8]}).encode())
         doc = json.loads(body or "{}")
         if path == "/user/authenticate" and doc["Properties"]["RpsTicket"].startswith("d=msa-"):

@@ -12,6 +12,7 @@ namespace MicLauncher.Services;
 public sealed class AppState : INotifyPropertyChanged
 {
     private JavaInfo? _currentJava;
+    private string? _listedDirectory;
 
     public AppState()
     {
@@ -67,7 +68,7 @@ public sealed class AppState : INotifyPropertyChanged
 
     public async Task RefreshVersionsAsync(bool force)
     {
-        if (!force && InstalledVersions.Count > 0) return;
+        if (!force && InstalledVersions.Count > 0 && _listedDirectory == Settings.GameDirectory) return;
         Apply(await Task.Run(Versions.List));
     }
 
@@ -75,6 +76,7 @@ public sealed class AppState : INotifyPropertyChanged
 
     private void Apply(List<InstalledVersion> list)
     {
+        _listedDirectory = Settings.GameDirectory;
         InstalledVersions.Clear();
         foreach (var v in list) InstalledVersions.Add(v);
         Raise(nameof(SelectedVersion));

@@ -39,7 +39,7 @@ public sealed class JavaService
 		// 1. Environment variables
 		AddJavaPath(set, Environment.GetEnvironmentVariable("JAVA_HOME") ?? "");
 		foreach (var p in (Environment.GetEnvironmentVariable("PATH") ?? "").Split(Path.PathSeparator))
-			AddJavaPath(set, p);
+			AddJavaPath(set, Path.Combine(p.Trim().Trim('"'), "java.exe"));
 
 		// 2. Registry scan (expanded vendors)
 		foreach (var view in new[] { RegistryView.Registry64, RegistryView.Registry32 })

@@ -81,17 +81,6 @@ public static class MicrosoftAuth
         }
     }
 
-    /// <summary>用刷新令牌重新登录；刷新令牌失效时抛出 AuthenticationExpiredException。</summary>
-    public static async Task<MicrosoftAuthResult> RefreshAsync(string clientId, string refreshToken, CancellationToken ct = default)
-    {
-        using var doc = await PostTokenAsync(new Dictionary<string, string>
-        {
-            ["grant_type"] = "refresh_token", ["client_id"] = clientId, ["refresh_token"] = refreshToken, ["scope"] = Scope,
-        }, ct);
-        if (doc.RootElement.TryGetProperty("error", out _)) throw new AuthenticationExpiredException("微软账户需要重新登录。");
-        return await CompleteAsync(clientId, doc.RootElement, ct);
-    }
-
     private static async Task<JsonDocument> PostTokenAsync(Dictionary<string, string> form, CancellationToken ct)
     {
         using var response = await HttpService.Client.PostAsync(TokenUrl, new FormUrlEncodedContent(form), ct);

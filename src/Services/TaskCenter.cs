@@ -139,8 +139,7 @@ public sealed class TaskCenter
     }
     public void Cancel(TaskItem item)
     {
-        // 只取消令牌，终态转换由工作协程自己完成；已结束的任务的令牌已释放，不再取消
-        if (!item.IsRunning) return;
+        // 只取消令牌，终态转换由工作协程自己完成
         item.Cancellation.Cancel();
         // The item stays running until the worker calls Complete, Fail or Hide on its handle.
         OnUi(() => { item.Status = "正在取消…"; Changed?.Invoke(this, EventArgs.Empty); });

@@ -598,13 +598,13 @@ public sealed class UpdateService
     }
 
     /// <summary>
-    /// Parts are compared as numbers, so "1.10.0" is newer than "1.9.2". A suffix after '-' or '+',
-    /// as in "1.2.0-beta", is ignored. A remote value that still fails to parse is never newer. An
-    /// unparsable local version makes any parsable remote count as newer.
+    /// Parts are compared as numbers, so "1.10.0" is newer than "1.9.2". A remote value that fails
+    /// to parse, such as one with a "-beta" suffix, is never newer. An unparsable local version
+    /// makes any parsable remote count as newer.
     /// </summary>
     private static bool IsNewer(string remote)
     {
-        if (!Version.TryParse(remote.Split('-', '+')[0], out var r))
+        if (!Version.TryParse(remote, out var r))
             return false;
         if (!Version.TryParse(AppInfo.Version, out var l))
             return true;

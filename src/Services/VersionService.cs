@@ -173,6 +173,8 @@ public sealed class VersionService(ConfigService config)
     /// <summary>
     /// 把 .mrpack（modrinth.index.json）或 CurseForge .zip（manifest.json）整合包导入为独立版本：
     /// 新版本继承整合包的游戏版本，带 .mic-pack 标记，文件与 overrides 放进版本目录。
+    /// 版本 JSON 最后写入，所以未完成的导入被列为不完整；重试同一整合包时沿用它未完成的目录，
+    /// 已有的文件（给出 sha1 时校验相符）不再下载。
     /// </summary>
     public async Task<InstalledVersion> ImportModpackAsync(string packPath, IProgress<InstallProgress>? progress, CancellationToken ct)
     {
@@ -188,11 +190,12 @@ public sealed class VersionService(ConfigService config)
             : root.GetProperty("minecraft").GetProperty("version").GetString();
         var id = string.Concat((name.Length > 0 ? name : Path.GetFileNameWithoutExtension(packPath)).Select(c => Path.GetInvalidFileNameChars().Contains(c) ? '_' : c)).Trim();
         var unique = id;
-        for (var i = 2; Directory.Exists(VersionDirectory(unique)); i++) unique = $"{id}-{i}";
+        bool Unfinished(string folder) => !File.Exists(Path.Combine(folder, Path.GetFileName(folder) + ".json")) &&
+                                          File.Exists(Path.Combine(folder, ".mic-pack")) &&
+                                          File.ReadAllText(Path.Combine(folder, ".mic-pack")) == Path.GetFileName(packPath);
+        for (var i = 2; Directory.Exists(VersionDirectory(unique)) && !Unfinished(VersionDirectory(unique)); i++) unique = $"{id}-{i}";
         var dir = VersionDirectory(unique);
         Directory.CreateDirectory(dir);
-        File.WriteAllText(Path.Combine(dir, unique + ".json"),
-            System.Text.Json.JsonSerializer.Serialize(new { id = unique, inheritsFrom = game, type = "release" }));
         File.WriteAllText(Path.Combine(dir, ".mic-pack"), Path.GetFileName(packPath));
 
         var files = root.TryGetProperty("files", out var f) ? f.EnumerateArray().ToList() : [];
@@ -202,11 +205,14 @@ public sealed class VersionService(ConfigService config)
             progress?.Report(new InstallProgress { Stage = "下载整合包文件", Detail = $"{i + 1} / {files.Count}", Fraction = (i + 1.0) / (files.Count + 1) });
             if (modrinth)
             {
+                if (files[i].TryGetProperty("env", out var env) && env.TryGetProperty("client", out var client) && client.GetString() == "unsupported")
+                    continue;
                 var target = VersionResourcePaths.ResolveInside(dir, files[i].GetProperty("path").GetString() ?? "")
                              ?? throw new InvalidDataException("整合包里的文件路径超出了版本目录。");
+                var sha1 = files[i].TryGetProperty("hashes", out var hashes) && hashes.TryGetProperty("sha1", out var value) ? value.GetString() : null;
+                if (InstallService.Sha1Matches(target, sha1)) continue;
                 await HttpService.DownloadFileAsync(files[i].GetProperty("downloads")[0].GetString()!, target, null, ct);
-                if (files[i].TryGetProperty("hashes", out var hashes) && hashes.TryGetProperty("sha1", out var sha1) &&
-                    !InstallService.Sha1Matches(target, sha1.GetString()))
+                if (!InstallService.Sha1Matches(target, sha1))
                     throw new InvalidDataException("文件校验失败：" + target);
             }
             else
@@ -214,11 +220,15 @@ public sealed class VersionService(ConfigService config)
                 var url = $"https://api.curseforge.com/v1/mods/{files[i].GetProperty("projectID")}/files/{files[i].GetProperty("fileID")}/download-url";
                 var data = await HttpService.GetRawAsync(url, new Dictionary<string, string> { ["x-api-key"] = CurseForgeCredentials.ApiKey }, ct);
                 var download = System.Text.Json.JsonDocument.Parse(data).RootElement.GetProperty("data").GetString()!;
-                await HttpService.DownloadFileAsync(download, Path.Combine(dir, "mods", Path.GetFileName(new Uri(download).LocalPath)), null, ct);
+                var target = Path.Combine(dir, "mods", Path.GetFileName(new Uri(download).LocalPath));
+                if (!File.Exists(target)) await HttpService.DownloadFileAsync(download, target, null, ct);
             }
         }
 
-        var overrides = modrinth ? "overrides/" : (root.TryGetProperty("overrides", out var o) ? o.GetString() : "overrides") + "/";
+        // A .mrpack's client-overrides/ come after its overrides/, so they win.
+        string[] overrideFolders = modrinth ? ["overrides/", "client-overrides/"]
+            : [(root.TryGetProperty("overrides", out var o) ? o.GetString() : "overrides") + "/"];
+        foreach (var overrides in overrideFolders)
         foreach (var entry in zip.Entries.Where(x => x.FullName.StartsWith(overrides) && x.Name.Length > 0))
         {
             ct.ThrowIfCancellationRequested();
@@ -227,6 +237,8 @@ public sealed class VersionService(ConfigService config)
             Directory.CreateDirectory(Path.GetDirectoryName(target)!);
             entry.ExtractToFile(target, true);
         }
+        File.WriteAllText(Path.Combine(dir, unique + ".json"),
+            System.Text.Json.JsonSerializer.Serialize(new { id = unique, inheritsFrom = game, type = "release" }));
         progress?.Report(new InstallProgress { Stage = "整合包导入完成", Fraction = 1 });
         Log.Info($"已导入整合包 {packPath} 为版本 {unique}");
         return new InstalledVersion { Id = unique, DisplayName = unique, VersionJson = Path.Combine(dir, unique + ".json"), NeedsDownload = true };

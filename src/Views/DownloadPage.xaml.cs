@@ -1,8 +1,8 @@
 /*
  * The download page: the version manifest filtered by type, installing the chosen version through
  * the installer as a task; and the community search (Modrinth or CurseForge) with the files of the
- * chosen project, installing a file and its required dependencies into the selected version's mods
- * folder.
+ * chosen project, installing a file into the selected version's mods folder and naming the required
+ * dependencies it still needs.
  */
 using MicLauncher.Services;
 using Microsoft.UI.Xaml;

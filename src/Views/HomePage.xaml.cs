@@ -1,7 +1,5 @@
 /*
- * The home page: the selected account and version with a launch button that runs LaunchWorkflow,
- * and the versions played most recently (from Settings.LastPlayed), newest first. Clicking a recent
- * version selects it.
+ * The home page: the selected account and version with a launch button that runs LaunchWorkflow.
  */
 using MicLauncher.Services;
 using Microsoft.UI.Xaml;
@@ -30,9 +28,6 @@ public sealed partial class HomePage : UserControl, IRefreshablePage
         var version = _state.SelectedVersion;
         VersionText.Text = version is null ? "尚未安装游戏版本" : "当前版本：" + version.DisplayName;
         LaunchButton.IsEnabled = version is not null && !_launching;
-        RecentList.ItemsSource = _state.InstalledVersions
-            .Where(x => _state.Settings.LastPlayed.ContainsKey(x.Id))
-            .OrderByDescending(x => _state.Settings.LastPlayed[x.Id]).Take(5).ToList();
     }
 
     private async void Launch_Click(object sender, RoutedEventArgs e)
@@ -46,11 +41,5 @@ public sealed partial class HomePage : UserControl, IRefreshablePage
             _launching = false;
             await OnShownAsync();
         }
-    }
-
-    private async void Recent_ItemClick(object sender, ItemClickEventArgs e)
-    {
-        _state.SelectedVersion = (InstalledVersion)e.ClickedItem;
-        await OnShownAsync();
     }
 }

@@ -114,6 +114,24 @@ public sealed class JobTests : IClassFixture<JobTests.Env>
     }
 
     [Fact]
+    public async Task VersionListFollowsGameDirectoryChange()
+    {
+        var game = State.Settings.GameDirectory;
+        try
+        {
+            foreach (var id in new[] { "a", "b" })
+            {
+                State.Settings.GameDirectory = Path.Combine(Setup.Temp, "game-" + id);
+                Directory.CreateDirectory(State.Versions.VersionDirectory(id));
+                File.WriteAllText(Path.Combine(State.Versions.VersionDirectory(id), id + ".json"), "{}");
+                await State.RefreshVersionsAsync(false);
+                Assert.Equal(id, Assert.Single(State.InstalledVersions).Id);
+            }
+        }
+        finally { State.Settings.GameDirectory = game; }
+    }
+
+    [Fact]
     public async Task ImportModrinthModpack()
     {
         var pack = Path.Combine(Setup.Temp, "pack.mrpack");
@@ -121,8 +139,10 @@ public sealed class JobTests : IClassFixture<JobTests.Env>
         {
             var mod = (await new CommunityService().GetFilesAsync(new CommunityItem { Source = "modrinth", Id = "gvQqBUqZ" }, "", ""))[0];
             var index = new { name = "My Pack", dependencies = new Dictionary<string, string> { ["minecraft"] = "1.20.1" },
-                files = new[] { new { path = "mods/" + mod.FileName, downloads = new[] { mod.Url } } } };
+                files = new object[] { new { path = "mods/" + mod.FileName, downloads = new[] { mod.Url } },
+                    new { path = "mods/server.jar", downloads = new[] { _env.Stub.Base + "/nothing" }, env = new { client = "unsupported" } } } };
             using (var w = new StreamWriter(zip.CreateEntry("modrinth.index.json").Open())) w.Write(JsonSerializer.Serialize(index));
+            using (var w = new StreamWriter(zip.CreateEntry("client-overrides/config/a.txt").Open())) w.Write("client");
             using (var w = new StreamWriter(zip.CreateEntry("overrides/config/a.txt").Open())) w.Write("x");
             using (var w = new StreamWriter(zip.CreateEntry("overrides/../../escape.txt").Open())) w.Write("x");
         }
@@ -130,10 +150,38 @@ public sealed class JobTests : IClassFixture<JobTests.Env>
         var dir = State.Versions.VersionDirectory(version.Id);
         Assert.Equal("My Pack", version.Id);
         Assert.True(File.Exists(Path.Combine(dir, "mods", "lithium-1.0.jar")));
-        Assert.True(File.Exists(Path.Combine(dir, "config", "a.txt")));
+        Assert.Equal("client", File.ReadAllText(Path.Combine(dir, "config", "a.txt")));
         Assert.True(File.Exists(Path.Combine(dir, ".mic-pack")));
         Assert.False(File.Exists(Path.Combine(State.Settings.GameDirectory, "escape.txt")));
         Assert.Contains("\"inheritsFrom\":\"1.20.1\"", File.ReadAllText(version.VersionJson));
+    }
+
+    [Fact]
+    public async Task FailedModpackImportRetriesInSameFolderWithoutDownloadingAgain()
+    {
+        var mod = (await new CommunityService().GetFilesAsync(new CommunityItem { Source = "modrinth", Id = "gvQqBUqZ" }, "", ""))[0];
+        var pack = Path.Combine(Setup.Temp, "retry.mrpack");
+        using (var zip = ZipFile.Open(pack, ZipArchiveMode.Create))
+        using (var w = new StreamWriter(zip.CreateEntry("modrinth.index.json").Open()))
+            w.Write(JsonSerializer.Serialize(new { name = "Retry Pack", dependencies = new Dictionary<string, string> { ["minecraft"] = "1.20.1" },
+                files = new[] { new { path = "mods/a.jar", downloads = new[] { mod.Url } },
+                    new { path = "mods/b.jar", downloads = new[] { "https://cdn.modrinth.com" + new Uri(mod.Url).AbsolutePath } } } }));
+        var dir = State.Versions.VersionDirectory("Retry Pack");
+        var first = Path.Combine(dir, "mods", "a.jar");
+        HttpService.HostOverrides["cdn.modrinth.com"] = _env.Stub.Base + "/nothing";
+        try
+        {
+            await Assert.ThrowsAsync<ApiException>(() => State.Versions.ImportModpackAsync(pack, null, default));
+            Assert.DoesNotContain(State.Versions.List(), x => x.Id == "Retry Pack");
+            Assert.Contains("Retry Pack", State.Versions.SkippedVersions);
+            File.SetLastWriteTimeUtc(first, new DateTime(2020, 1, 1));
+            HttpService.HostOverrides["cdn.modrinth.com"] = _env.Stub.Base;
+            Assert.Equal("Retry Pack", (await State.Versions.ImportModpackAsync(pack, null, default)).Id);
+            Assert.Equal(new DateTime(2020, 1, 1), File.GetLastWriteTimeUtc(first));
+            Assert.True(File.Exists(Path.Combine(dir, "mods", "b.jar")));
+            Assert.Contains(State.Versions.List(), x => x.Id == "Retry Pack");
+        }
+        finally { HttpService.HostOverrides.Remove("cdn.modrinth.com"); }
     }
 
     [Fact]
@@ -192,9 +240,6 @@ public sealed class JobTests : IClassFixture<JobTests.Env>
         var result = await MicrosoftAuth.WaitForSignInAsync("00000000-0000-0000-0000-000000000001", code);
         Assert.Equal("Steve", result.Name);
         Assert.EndsWith("/skins/Steve.png", result.SkinUrl);
-        var refreshed = await MicrosoftAuth.RefreshAsync(result.ClientId, result.RefreshToken);
-        Assert.Equal(result.Uuid, refreshed.Uuid);
-        await Assert.ThrowsAsync<AuthenticationExpiredException>(() => MicrosoftAuth.RefreshAsync(result.ClientId, "revoked"));
         await Assert.ThrowsAsync<AuthenticationExpiredException>(() =>
             MicrosoftAuth.WaitForSignInAsync(result.ClientId, new DeviceCodeInfo { DeviceCode = "unknown", Interval = 1 }));
     }
@@ -236,9 +281,28 @@ public sealed class JobTests : IClassFixture<JobTests.Env>
         var manifest = await State.Installer.GetManifestAsync();
         Assert.Equal(["1.20.1", "1.19.4"], DownloadPage.FilterByType(manifest, "release").Select(x => x.Id));
         Assert.Equal("b1.7.3", Assert.Single(DownloadPage.FilterByType(manifest, "old")).Id);
+    }
+
+    [Fact]
+    public async Task InstallFromBmclapiWithOnlyItsHostRouted()
+    {
+        var game = State.Settings.GameDirectory;
         State.Settings.DownloadSource = "BMCLAPI";
-        try { Assert.Equal(4, (await State.Installer.GetManifestAsync()).Count); }
-        finally { State.Settings.DownloadSource = "Official"; }
+        State.Settings.GameDirectory = Path.Combine(Setup.Temp, "bmclapi");
+        HttpService.HostOverrides = new Dictionary<string, string> { ["bmclapi2.bangbang93.com"] = _env.Stub.Base };
+        try
+        {
+            await State.Installer.InstallAsync(new InstalledVersion { Id = "1.19.4" });
+            var resolved = await State.Installer.ResolveAsync("1.19.4");
+            Assert.True(File.Exists(resolved.ClientJar));
+            Assert.True(File.Exists(Path.Combine(State.Settings.GameDirectory, "libraries", "org", "stub", "lib", "1.0", "lib-1.0.jar")));
+            Assert.Single(Directory.GetFiles(Path.Combine(State.Settings.GameDirectory, "assets", "objects"), "*", SearchOption.AllDirectories));
+        }
+        finally
+        {
+            (State.Settings.DownloadSource, State.Settings.GameDirectory) = ("Official", game);
+            _env.Stub.Route(State.Settings);
+        }
     }
 
     [Theory]
@@ -257,19 +321,20 @@ public sealed class JobTests : IClassFixture<JobTests.Env>
     }
 
     [Fact]
-    public async Task UpdateCheckFindsSuffixedReleaseAndDownloadsInstaller()
+    public async Task UpdateCheckFindsNewerReleaseAndDownloadsInstaller()
     {
         foreach (var source in new[] { "GitHub", "Official" })
         {
             State.Settings.UpdateSource = source;
             var info = await State.Updates.CheckAsync();
-            Assert.Equal("2.0.0-beta", info!.Version);
+            Assert.Equal("2.0.0", info!.Version);
         }
         State.Settings.UpdateSource = "GitHub";
         var found = (await State.Updates.CheckAsync())!;
         var installer = found.Installer!;
         long last = 0;
-        var withBrokenFirst = found with { Assets = [installer with { Url = _env.Stub.Base + "/broken/setup.exe", AltUrls = [installer.Url] }] };
+        // The skin is served at another size than the installer's, so the first source fails.
+        var withBrokenFirst = found with { Assets = [installer with { Url = _env.Stub.Base + "/skins/Steve.png", AltUrls = [installer.Url] }] };
         var path = await State.Updates.DownloadInstallerAsync(withBrokenFirst, new SyncInstallProgress(p => last = p.BytesDone));
         Assert.Equal(installer.Size, new FileInfo(path).Length);
         Assert.Equal(installer.Size, last);
@@ -287,6 +352,15 @@ public sealed class JobTests : IClassFixture<JobTests.Env>
     sealed class SyncInstallProgress(Action<InstallProgress> report) : IProgress<InstallProgress>
     {
         public void Report(InstallProgress value) => report(value);
+    }
+
+    [Fact]
+    public async Task JavaOnPathIsFound()
+    {
+        var path = Environment.GetEnvironmentVariable("PATH");
+        Environment.SetEnvironmentVariable("PATH", Path.GetDirectoryName(Setup.StubJava) + Path.PathSeparator + path);
+        try { Assert.Contains(Setup.StubJava, (await new JavaService().ScanAsync("")).Select(x => x.Path)); }
+        finally { Environment.SetEnvironmentVariable("PATH", path); }
     }
 
     [Fact]

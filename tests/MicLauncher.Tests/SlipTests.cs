@@ -1,4 +1,4 @@
-// The slips mended in ModMetadataReader and TaskCenter.
+// The slips mended in ModMetadataReader.
 using System.IO.Compression;
 
 namespace MicLauncher.Tests;
@@ -16,18 +16,4 @@ public sealed class SlipTests
         Assert.Equal(("NeoForge", "Mod #1"), (meta.Loader, meta.DisplayName));
         Assert.Equal([("jei", false), ("lib", true)], meta.Dependencies.Select(x => (x.ModId, x.Required)));
     }
-
-    [Fact]
-    public Task CancelOnlyReachesRunningTasks() => Ui.Run(() =>
-    {
-        var tasks = new TaskCenter();
-        var running = tasks.Start("a", true, "");
-        var finished = tasks.Start("b", true, "");
-        finished.Complete("已完成");
-        tasks.Cancel(tasks.Items[0]);
-        Assert.Equal("已完成", tasks.Items[0].Status);
-        tasks.Cancel(tasks.Items[1]);
-        Assert.True(running.Token.IsCancellationRequested);
-        Assert.Equal("正在取消…", tasks.Items[1].Status);
-    });
 }

@@ -31,13 +31,13 @@ public sealed class Stub : IDisposable
     [
         "piston-meta.mojang.com", "bmclapi2.bangbang93.com", "api.modrinth.com", "api.curseforge.com", "api.azul.com", "github.com",
         "api.github.com", "www.miclauncher.example", "login.microsoftonline.com", "user.auth.xboxlive.com", "xsts.auth.xboxlive.com",
-        "api.minecraftservices.com", "resources.download.minecraft.net",
+        "api.minecraftservices.com", "resources.download.minecraft.net", "piston-data.mojang.com", "libraries.minecraft.net",
     ];
 
     readonly Process _process;
     public string Base { get; }
 
-    public Stub(string release = "2.0.0-beta")
+    public Stub(string release = "2.0.0")
     {
         var listener = new TcpListener(IPAddress.Loopback, 0);
         listener.Start();
