@@ -1,9 +1,10 @@
 #!/usr/bin/env python3
 """Stand-in for the launcher's outside hosts, served on 127.0.0.1: Mojang's version manifest,
-version JSON, client jar, library and assets (also under BMCLAPI's /assets and /maven paths); Modrinth and CurseForge search, files and projects;
-Azul's Java metadata and JRE zip; GitHub's release redirect, API and installer; the launcher's own
-update endpoint; and a plain stand-in for Microsoft / Xbox / Minecraft sign-in (device code, tokens,
-profile, skin). Every file it serves is built at start from its own data, with real sha1 sums.
+version JSON, client jar, library and assets (also at BMCLAPI's /assets and /maven paths); Modrinth
+and CurseForge search, files and projects; Azul's Java metadata and JRE zip; GitHub's release
+redirect, API and installer; the launcher's own update endpoint; and a plain stand-in for Microsoft /
+Xbox / Minecraft sign-in (device code, tokens, profile, skin). Every file it serves is built at
+start from its own data, with real sha1 sums.
 
 Usage: python3 stubs/hosts.py PORT   (STUB_RELEASE sets the newest launcher release, STUB_PLAYER the
 signed-in player's name). Point Settings.HostOverrides at http://127.0.0.1:PORT for each host."""
@@ -205,5 +206,6 @@ class Handler(BaseHTTPRequestHandler):
 
 
 if __name__ == "__main__":
+    server = ThreadingHTTPServer(("127.0.0.1", PORT), Handler)  # listening before the line that says so
     print(f"stub hosts on {BASE}", flush=True)
-    ThreadingHTTPServer(("127.0.0.1", PORT), Handler).serve_forever()
+    server.serve_forever()
