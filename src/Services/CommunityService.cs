@@ -283,19 +283,19 @@ public sealed class CommunityService
                     }
                     else
                     {
-                        // The Modrinth branch reads the project title. Any error on either branch
-                        // is swallowed by the empty catch and leaves the name blank.
+                        // The Modrinth branch reads the project title. Any error on either branch but a
+                        // cancellation is swallowed by the empty catch and leaves the name blank.
                         using var doc = JsonDocument.Parse(await Client.GetStringAsync("https://api.modrinth.com/v2/project/" + Uri.EscapeDataString(dep.ProjectId), ct).ConfigureAwait(false));
                         name = Get(doc.RootElement, "title");
                     }
                 }
-                catch
+                catch when (!ct.IsCancellationRequested)
                 {
                 }
-                // A failed or empty lookup falls back to the project id. That id is cached like a
-                // real name, so later calls return it without retrying.
+                // A failed or empty lookup falls back to the project id. Only a real name is
+                // cached, so a later call looks the id up again.
                 if (string.IsNullOrWhiteSpace(name)) name = dep.ProjectId;
-                lock (DependencyNameCache) DependencyNameCache[key] = name;
+                else lock (DependencyNameCache) DependencyNameCache[key] = name;
             }
             result.Add(new CommunityDependency { ProjectId = dep.ProjectId, Name = name });
         }

@@ -289,8 +289,10 @@ public sealed class JavaService
 				return preferred;
 		}
 
-		return candidates.Where(x => x.Major == requiredMajor).OrderByDescending(x => x.Version).FirstOrDefault()
-		       ?? candidates.Where(x => x.Major > requiredMajor).OrderBy(x => x.Major).ThenByDescending(x => x.Version)
+		// Each number in the version is padded so versions order by value: 17.0.10 ranks above 17.0.9.
+		static string VersionKey(JavaInfo x) => Regex.Replace(x.Version, @"\d+", m => m.Value.PadLeft(10, '0'));
+		return candidates.Where(x => x.Major == requiredMajor).OrderByDescending(VersionKey).FirstOrDefault()
+		       ?? candidates.Where(x => x.Major > requiredMajor).OrderBy(x => x.Major).ThenByDescending(VersionKey)
 			       .FirstOrDefault()
 		       ?? candidates.Where(x => x.Major < requiredMajor).OrderByDescending(x => x.Major).FirstOrDefault();
 	}

@@ -270,6 +270,7 @@ public static class LaunchWorkflow
         {
             Log.Info($"Java 安装取消：{ex.GetType().Name}");
             task.Hide();
+            state.Java.CleanupPartialDownloads();
             return false;
         }
         catch (Exception ex)

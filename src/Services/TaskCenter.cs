@@ -132,9 +132,9 @@ public sealed class TaskCenter
     }
     private async Task RunRetryAsync(TaskItem item, Func<Task> work)
     {
-        // ConfigureAwait(false) lets the catch run off the UI thread, which is why its item
-        // updates go through OnUi.
-        try { await work().ConfigureAwait(false); }
+        // ConfigureAwait(false) lets the rest run off the UI thread, which is why its item
+        // updates go through OnUi. Once the work has run again the item is no longer failed.
+        try { await work().ConfigureAwait(false); OnUi(() => { item.IsFailed = false; item.Status = "已重试"; Changed?.Invoke(this, EventArgs.Empty); }); }
         catch (Exception ex) { Log.Warn("重试任务失败", ex); OnUi(() => { item.Status = "重试失败"; item.ErrorMessage = ex.Message; }); }
     }
     public void Cancel(TaskItem item)

@@ -491,11 +491,12 @@ public sealed partial class VersionsPage : UserControl, IRefreshablePage
             return;
         }
 
-        // Set equality between the global picks and the original selection. For example, if only
-        // mods/a.jar was saved, it is still a global-only item, and it stays ticked with nothing
-        // removed, then counts 1 = 1 and containment hold, so the save is skipped.
+        // Set equality between the global picks and the original selection less the items now in
+        // the version. For example, if only mods/a.jar was saved, it is still a global-only item,
+        // and it stays ticked with nothing removed, then counts 1 = 1 and containment hold, so the
+        // save is skipped.
         if (removedFromVersion.Count == 0 &&
-            chosenGlobal.Count == originalChosen.Count &&
+            chosenGlobal.Count == originalChosen.Count(x => !originallyInVersion.Contains(x)) &&
             chosenGlobal.All(originalChosen.Contains))
         {
             _shell.Toast("版本资源未变化", "勾选状态与之前一致。", ToastKind.Info);

@@ -267,6 +267,8 @@ public sealed class JobTests : IClassFixture<JobTests.Env>
         Assert.Equal("安装 1.20.1|准备中|取消|移除", Shown());
         task.Fail("下载失败", () => Task.CompletedTask);
         Assert.Equal("安装 1.20.1|已失败|下载失败|继续|移除", Shown());
+        State.Tasks.Retry(State.Tasks.Items[0]);
+        Assert.Equal("安装 1.20.1|已重试|移除", Shown());
         Assert.Equal(Visibility.Visible, ((Button)page.FindName("ClearFinishedButton")).Visibility);
         State.Tasks.ClearFinished();
         Assert.Empty(State.Tasks.Items);
