@@ -1,40 +1,12 @@
-using global::System;
-using global::System.Collections;
-using global::System.Collections.Generic;
-using global::System.Diagnostics;
-using global::System.Diagnostics.CodeAnalysis;
-using global::System.Linq;
-using global::System.Runtime.CompilerServices;
-using global::System.Threading.Tasks;
-using global::Microsoft.UI.Xaml;
-using global::Microsoft.UI.Xaml.Automation;
-using global::Microsoft.UI.Xaml.Automation.Peers;
-using global::Microsoft.UI.Xaml.Automation.Provider;
-using global::Microsoft.UI.Xaml.Controls;
-using global::Microsoft.UI.Xaml.Controls.Primitives;
-using global::Microsoft.UI.Xaml.Data;
-using global::Microsoft.UI.Xaml.Input;
-using global::Microsoft.UI.Xaml.Markup;
-using global::Microsoft.UI.Xaml.Media;
-using global::Microsoft.UI.Xaml.Media.Animation;
-using global::Microsoft.UI.Xaml.Navigation;
-using global::WinRT;
-using global::System.Drawing;
-using global::Microsoft.UI.Composition;
-using global::Microsoft.UI.Text;
-using global::Microsoft.UI.Windowing;
-using global::Windows.Foundation;
-using global::Windows.Foundation.Collections;
-using global::Windows.Graphics;
-using global::Windows.UI;
+using MicLauncher.Services;
+using Microsoft.UI.Xaml;
+using Microsoft.UI.Xaml.Controls;
+
 namespace MicLauncher.Views
 {
-    /// <summary>
-    /// TasksPage
-    /// </summary>
-    public sealed partial class TasksPage : global::Microsoft.UI.Xaml.Controls.UserControl, global::MicLauncher.Services.IRefreshablePage
+    public sealed partial class TasksPage : UserControl, IRefreshablePage
     {
-        private readonly global::MicLauncher.Services.AppState _state = App.State;
+        private readonly AppState _state = App.State;
 
         public TasksPage()
         {
@@ -72,19 +44,19 @@ namespace MicLauncher.Views
 
         private void TaskRetry_Click(object sender, RoutedEventArgs e)
         {
-            if ((sender as FrameworkElement)?.DataContext is MicLauncher.Services.TaskItem task)
+            if ((sender as FrameworkElement)?.DataContext is TaskItem task)
                 _state.Tasks.Retry(task);
         }
 
         private void TaskCancel_Click(object sender, RoutedEventArgs e)
         {
-            if ((sender as FrameworkElement)?.DataContext is MicLauncher.Services.TaskItem task)
+            if ((sender as FrameworkElement)?.DataContext is TaskItem task)
                 _state.Tasks.Cancel(task);
         }
 
         private void TaskRemove_Click(object sender, RoutedEventArgs e)
         {
-            if ((sender as FrameworkElement)?.DataContext is MicLauncher.Services.TaskItem task)
+            if ((sender as FrameworkElement)?.DataContext is TaskItem task)
                 _state.Tasks.RemoveItem(task);
         }
 
