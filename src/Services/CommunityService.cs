@@ -200,17 +200,18 @@ public sealed class CommunityService
         // Unlike the search, the loader filter here applies to every project type.
         if (!string.IsNullOrWhiteSpace(loader)) filters.Add("loaders=" + Uri.EscapeDataString("[\"" + loader + "\"]"));
         if (filters.Count > 0) url += "?" + string.Join("&", filters);
-        using var doc=JsonDocument.Parse(await Client.GetStringAsync(url, ct).ConfigureAwait(false));
-        var files=new List<CommunityFile>();
-        foreach(var v in doc.RootElement.EnumerateArray()){
-            var version=Get(v,"version_number");
-            var versions=new List<string>();
-            if(v.TryGetProperty("game_versions",out var gv)&&gv.ValueKind==JsonValueKind.Array)versions.AddRange(gv.EnumerateArray().Select(x=>x.GetString()??"").Where(x=>x!=""));
+        using var doc = JsonDocument.Parse(await Client.GetStringAsync(url, ct).ConfigureAwait(false));
+        var files = new List<CommunityFile>();
+        foreach (var v in doc.RootElement.EnumerateArray())
+        {
+            var version = Get(v, "version_number");
+            var versions = new List<string>();
+            if (v.TryGetProperty("game_versions", out var gv) && gv.ValueKind == JsonValueKind.Array) versions.AddRange(gv.EnumerateArray().Select(x => x.GetString() ?? "").Where(x => x != ""));
             // With a major filter, a version is skipped unless one of its game versions matches,
             // for example "1.20" against "1.20.1".
-            if(majorFilter&&!MatchesMajor(versions,gameVersion))continue;
-            var loaders=new List<string>();
-            if(v.TryGetProperty("loaders",out var ls)&&ls.ValueKind==JsonValueKind.Array)loaders.AddRange(ls.EnumerateArray().Select(x=>x.GetString()??"").Where(x=>x!=""));
+            if (majorFilter && !MatchesMajor(versions, gameVersion)) continue;
+            var loaders = new List<string>();
+            if (v.TryGetProperty("loaders", out var ls) && ls.ValueKind == JsonValueKind.Array) loaders.AddRange(ls.EnumerateArray().Select(x => x.GetString() ?? "").Where(x => x != ""));
             var deps = new List<CommunityDependency>();
             if (v.TryGetProperty("dependencies", out var dependencies) && dependencies.ValueKind == JsonValueKind.Array)
             {
@@ -223,11 +224,13 @@ public sealed class CommunityService
                     if (!string.IsNullOrWhiteSpace(projectId)) deps.Add(new CommunityDependency { ProjectId = projectId });
                 }
             }
-            if(v.TryGetProperty("files",out var fs))foreach(var f in fs.EnumerateArray()){
+            if (v.TryGetProperty("files", out var fs)) foreach (var f in fs.EnumerateArray())
+            {
                 // A file with primary set to false is skipped. A file with no primary field is
                 // accepted.
-                if(f.TryGetProperty("primary",out var p)&&!p.GetBoolean())continue;
-                var url2=Get(f,"url");if(string.IsNullOrWhiteSpace(url2))continue;
+                if (f.TryGetProperty("primary", out var p) && !p.GetBoolean()) continue;
+                var url2 = Get(f, "url");
+                if (string.IsNullOrWhiteSpace(url2)) continue;
                 files.Add(new CommunityFile
                 {
                     Source = "modrinth",
