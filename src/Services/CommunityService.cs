@@ -476,16 +476,16 @@ public sealed class CommunityService
     /// <summary>
     /// Returns null when the property is missing or is not a date the JSON reader can parse.
     /// </summary>
-    private static DateTime? GetDate(JsonElement element,string property)=>element.TryGetProperty(property,out var v)&&v.TryGetDateTime(out var d)?d:null;
+    private static DateTime? GetDate(JsonElement element, string property) => element.TryGetProperty(property, out var v) && v.TryGetDateTime(out var d) ? d : null;
     /// <summary>
     /// A missing or non-Int32 property reads as 0, which callers treat as unknown or absent.
     /// </summary>
-    private static int GetInt(JsonElement element,string property)=>element.TryGetProperty(property,out var v)&&v.TryGetInt32(out var i)?i:0;
+    private static int GetInt(JsonElement element, string property) => element.TryGetProperty(property, out var v) && v.TryGetInt32(out var i) ? i : 0;
     /// <summary>
     /// Maps a loader name case-insensitively to the CurseForge filter value. Null, empty or unknown
     /// names give 0, meaning no filter.
     /// </summary>
-    private static int LoaderType(string loader)=>loader?.ToLowerInvariant() switch{"forge"=>1,"fabric"=>4,"quilt"=>5,"neoforge"=>6,_=>0};
+    private static int LoaderType(string loader) => loader?.ToLowerInvariant() switch { "forge" => 1, "fabric" => 4, "quilt" => 5, "neoforge" => 6, _ => 0 };
     /// <summary>
     /// A missing property, or a value that is not a string (numbers included), reads as an empty
     /// string, so callers test for blank values rather than for null.
