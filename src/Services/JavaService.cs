@@ -209,7 +209,7 @@ public sealed class JavaService
 
 		void Report(long n)
 		{
-			done = Interlocked.Add(ref done, n);
+			Interlocked.Add(ref done, n);
 			var now = DateTime.UtcNow;
 			if ((now - lastReport).TotalMilliseconds < 120)
 				return;
@@ -236,8 +236,7 @@ public sealed class JavaService
 		}
 
 		progress?.Report(new JavaInstallProgress { Stage = "解压 Java 运行时", Fraction = .88 });
-		var extractDir = Path.Combine(ConfigService.CacheDirectory, "java",
-			$"extract-{Guid.NewGuid():N}");
+		var extractDir = Path.Combine(cacheDir, $"extract-{Guid.NewGuid():N}");
 		try
 		{
 			await Task.Run(() => ZipFile.ExtractToDirectory(zipPath, extractDir), ct).ConfigureAwait(false);
@@ -266,12 +265,11 @@ public sealed class JavaService
 			}
 		}
 
-		var installedPath = Path.Combine(installDir, "bin", "java.exe");
-		var result = await ProbeAsync(installedPath, ct).ConfigureAwait(false) ??
+		var result = await ProbeAsync(installedExe, ct).ConfigureAwait(false) ??
 		             throw new InvalidOperationException("Java 已解压，但无法启动。");
 		progress?.Report(new JavaInstallProgress
 			{ Stage = "Java 安装完成", Detail = result.Display, Fraction = 1 });
-		Log.Info($"已安装 Azul Zulu Java {result.Version}：{installedPath}");
+		Log.Info($"已安装 Azul Zulu Java {result.Version}：{installedExe}");
 		return result;
 	}
 
@@ -422,7 +420,6 @@ public sealed class JavaService
 			var all = await stdout.ConfigureAwait(false) + "\n" + await stderr.ConfigureAwait(false);
 
 			// Prefer the structured properties output; fall back to the banner line.
-			var major = 0;
 			var version = "";
 			if (Regex.Match(all, @"java\.version\s*=\s*([^\r\n]+)") is { Success: true } vm)
 				version = vm.Groups[1].Value.Trim();
@@ -433,7 +430,7 @@ public sealed class JavaService
 			if (string.IsNullOrEmpty(version))
 				return null;
 
-			major = ParseMajor(version);
+			var major = ParseMajor(version);
 			var vendor = Regex.Match(all, @"java\.vendor\s*=\s*([^\r\n]+)");
 			var arch = Regex.Match(all, @"os\.arch\s*=\s*([^\r\n]+)");
 			return new JavaInfo
