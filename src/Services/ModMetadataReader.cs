@@ -54,7 +54,7 @@ public static class ModMetadataReader
     /// 按文件路径+mtime+size 缓存：每次扫描时未变更的 jar 直接复用结果，避免重开 zip 解析 JSON/TOML。
     /// </summary>
     private static readonly Dictionary<string, (ModMetadata Meta, long Ticks, long Size)> Cache
-        = new System.Collections.Generic.Dictionary<string, (ModMetadata, long, long)>(System.StringComparer.OrdinalIgnoreCase);
+        = new Dictionary<string, (ModMetadata, long, long)>(System.StringComparer.OrdinalIgnoreCase);
 
     public static ModMetadata Read(string filePath)
     {
@@ -88,7 +88,7 @@ public static class ModMetadataReader
     public static IReadOnlyList<ModMetadata> ReadDirectory(string directory)
     {
         if (!Directory.Exists(directory)) return System.Array.Empty<ModMetadata>();
-        var result = new System.Collections.Generic.List<ModMetadata>();
+        var result = new List<ModMetadata>();
         IEnumerable<string> files;
         try { files = Directory.EnumerateFiles(directory, "*.jar"); }
         catch { return result; }

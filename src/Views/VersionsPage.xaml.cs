@@ -266,7 +266,7 @@ public sealed partial class VersionsPage : UserControl, IRefreshablePage
             StringComparer.OrdinalIgnoreCase);
 
         // 在后台读取版本内与全局资源目录里的 Mod 元数据，避免阻塞界面线程。
-        var mods = await System.Threading.Tasks.Task.Run(
+        var mods = await Task.Run(
             () => ReadModMetadata(root, versionDir));
 
         // Theme brushes are looked up once here and passed to the label and dependency-note
@@ -360,7 +360,7 @@ public sealed partial class VersionsPage : UserControl, IRefreshablePage
                         var depNote = BuildModDependencyNote(meta, mods, dependentsOf, tertiary, critical);
                         if (depNote is not null)
                         {
-                            depNote.Margin = new Microsoft.UI.Xaml.Thickness(26, -4, 0, 4);
+                            depNote.Margin = new Thickness(26, -4, 0, 4);
                             panel.Children.Add(depNote);
                         }
                         continue;
@@ -400,7 +400,7 @@ public sealed partial class VersionsPage : UserControl, IRefreshablePage
                         var depNote = BuildModDependencyNote(meta, mods, dependentsOf, tertiary, critical);
                         if (depNote is not null)
                         {
-                            depNote.Margin = new Microsoft.UI.Xaml.Thickness(26, -4, 0, 4);
+                            depNote.Margin = new Thickness(26, -4, 0, 4);
                             panel.Children.Add(depNote);
                         }
                         continue;
@@ -615,7 +615,7 @@ public sealed partial class VersionsPage : UserControl, IRefreshablePage
         {
             Text = text,
             FontSize = 10,
-            Margin = new Microsoft.UI.Xaml.Thickness(0, 4, 0, 0),
+            Margin = new Thickness(0, 4, 0, 0),
             Foreground = (Microsoft.UI.Xaml.Media.Brush)Application.Current.Resources[
                 "TextFillColorTertiaryBrush"]
         });
@@ -682,7 +682,7 @@ public sealed partial class VersionsPage : UserControl, IRefreshablePage
             Text = title,
             FontSize = 11,
             FontWeight = Microsoft.UI.Text.FontWeights.SemiBold,
-            Margin = new Microsoft.UI.Xaml.Thickness(0, panel.Children.Count == 0 ? 0 : 10, 0, 0)
+            Margin = new Thickness(0, panel.Children.Count == 0 ? 0 : 10, 0, 0)
         });
     }
 
@@ -905,7 +905,7 @@ public sealed partial class VersionsPage : UserControl, IRefreshablePage
         const double gb = 1024.0 * 1024 * 1024;
         if (bytes >= gb)
         {
-            return $"{bytes / 1024.0 / 1024 / 1024:0.00} GB";
+            return $"{bytes / gb:0.00} GB";
         }
 
         return $"{bytes / 1024.0 / 1024:0.0} MB";
