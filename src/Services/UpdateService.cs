@@ -285,7 +285,7 @@ public sealed class UpdateService
         }
         catch (Exception ex)
         {
-            Log.Warn("检查更新失败：" + OfficialSiteUrl + "/api/latest.php", ex);
+            Log.Warn("检查更新失败：" + OfficialLatestApi, ex);
             throw new InvalidOperationException("无法连接到官网更新服务器（miclauncher.example）。可在设置里切换到 GitHub 源后重试。\n" + ex.Message, ex);
         }
     }
